@@ -1,5 +1,5 @@
 using System.Security.Claims;
-using CYVITIX.Service.Base;
+using CYVITIX.Service.Base.Constants;
 
 namespace CYVITIX.Guardian;
 
@@ -17,6 +17,6 @@ public static class LoginUserIdClaimReader
         }
 
         // Only the first claim of this type is used.
-        return user.FindFirst(Constants.JwtClaims.UamUserId)?.Value;
+        return user.FindFirst(JwtClaims.UamUserId)?.Value;
     }
 }

@@ -77,6 +77,9 @@ public static class SfClientTokenSignatureHelper
             return false;
         }
 
+        // The URL-safe alphabet is read as standard Base64, so '-' and '_' stand for '+' and '/'.
+        normalized = normalized.Replace('-', '+').Replace('_', '/');
+
         // Restores stripped '=' padding: a 43-character value gets one '='.
         var padding = (4 - (normalized.Length % 4)) % 4;
         if (padding > 0)
