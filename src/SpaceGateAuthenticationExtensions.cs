@@ -47,6 +47,7 @@ public static class SpaceGateAuthenticationExtensions
         options.Authority = authority;
         options.RequireHttpsMetadata = spaceGateOptions.RequireHttpsMetadata;
         options.MetadataAddress = authority + "/.well-known/openid-configuration";
+        options.MapInboundClaims = false;
     }
 
     private static void ApplySpaceGateTokenValidation(

@@ -136,7 +136,7 @@ public static class SpaceGateClaimTransformation
 
     private static void NormalizeRoleClaim(ClaimsIdentity identity)
     {
-        if (RoleClaimReader.GetRoleValues(new ClaimsPrincipal(identity)).Count > 0)
+        if (identity.FindFirst(RoleType) is not null)
             return;
 
         var projectRoles = ZitadelClaimReader.GetProjectRoleKeys(new ClaimsPrincipal(identity));
