@@ -52,6 +52,9 @@ public static class SpaceGateGrpcAuthenticationExtensions
         // registration, before IOptions can be resolved.
         var spaceGateOptions = spaceGateSection.Get<SpaceGateOptions>() ?? new SpaceGateOptions();
         services.Configure<SpaceGateOptions>(spaceGateSection);
+        // The binder appends configured roles to the prefilled defaults; configured roles replace them.
+        services.PostConfigure<SpaceGateOptions>(options => options.DefaultTenantGrantRoles =
+            spaceGateSection.GetSection(nameof(SpaceGateOptions.DefaultTenantGrantRoles)).Get<List<string>>() ?? options.DefaultTenantGrantRoles);
         services.AddHttpContextAccessor();
 
         services.AddSpaceGateAuthentication(

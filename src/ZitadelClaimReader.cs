@@ -56,8 +56,9 @@ public static class ZitadelClaimReader
 
         // The org id claim takes precedence over the resource owner claim. The roles JSON is used
         // only when both are blank.
-        var orgId = user.FindFirst(OrgIdClaimType)?.Value
-            ?? user.FindFirst(ResourceOwnerIdClaimType)?.Value;
+        var orgId = user.FindFirst(OrgIdClaimType)?.Value;
+        if (string.IsNullOrWhiteSpace(orgId))
+            orgId = user.FindFirst(ResourceOwnerIdClaimType)?.Value;
 
         if (!string.IsNullOrWhiteSpace(orgId))
         {

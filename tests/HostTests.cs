@@ -5,6 +5,7 @@ using Grpc.Net.Client;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Options;
 using CYVITIX.Guardian.Example;
 using CYVITIX.Service.Base.Constants;
 using Xunit;
@@ -34,6 +35,9 @@ public sealed class HostTests(Hosts hosts)
             var refused = await hosts.GetAsync("/api/whoami", hosts.SignedToken(claim, value));
             Assert.Equal(HttpStatusCode.Unauthorized, refused.Status);
         }
+
+        await using var configured = hosts.BuildExample("--SpaceGate:DefaultTenantGrantRoles:0", "admin");
+        Assert.Equal(["admin"], configured.Services.GetRequiredService<IOptions<SpaceGateOptions>>().Value.DefaultTenantGrantRoles);
     }
 
     [Fact]
