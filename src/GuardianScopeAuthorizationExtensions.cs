@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Authorization;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace CYVITIX.Guardian;
@@ -9,7 +10,7 @@ public static class GuardianScopeAuthorizationExtensions
 
     public static IServiceCollection AddGuardianScopePolicies(
         this IServiceCollection services,
-        Action<Microsoft.AspNetCore.Authorization.AuthorizationOptions> configureAuthorization)
+        Action<AuthorizationOptions> configureAuthorization)
     {
         // Standard policies are added first so the caller's callback can replace any of them by
         // name.
@@ -22,81 +23,81 @@ public static class GuardianScopeAuthorizationExtensions
         return services;
     }
 
-    private static void RegisterStandardPolicies(Microsoft.AspNetCore.Authorization.AuthorizationOptions options)
+    private static void RegisterStandardPolicies(AuthorizationOptions options)
     {
         // Every policy requires an authenticated user; the readers also return false for anonymous
         // principals.
-        AddScopePolicy(options, "Guardian.Scope.Api", "miberex:api");
+        AddScopePolicy(options, GuardianScopePolicyNames.Api, GuardianScopes.Api);
         // Admin access is granted by either the admin scope or the admin role, unlike the
         // composite admin portal policy.
         AddAdminPolicy(options);
-        AddScopePolicy(options, "Guardian.Scope.Ai", "miberex:ai");
-        AddScopePolicy(options, "Guardian.Scope.Salesforce", "miberex:sf");
-        AddScopePolicy(options, "Guardian.Scope.Internal", "miberex:internal");
+        AddScopePolicy(options, GuardianScopePolicyNames.Ai, GuardianScopes.Ai);
+        AddScopePolicy(options, GuardianScopePolicyNames.Salesforce, GuardianScopes.Salesforce);
+        AddScopePolicy(options, GuardianScopePolicyNames.Internal, GuardianScopes.Internal);
 
-        AddRolePolicy(options, "Guardian.Role.Admin", "admin");
-        AddRolePolicy(options, "Guardian.Role.Manager", "manager");
-        AddRolePolicy(options, "Guardian.Role.User", "user");
-        AddRolePolicy(options, "Guardian.Role.SalesforceIntegration", "sf-integration");
+        AddRolePolicy(options, GuardianScopePolicyNames.RoleAdmin, SpaceGateRoles.Admin);
+        AddRolePolicy(options, GuardianScopePolicyNames.RoleManager, SpaceGateRoles.Manager);
+        AddRolePolicy(options, GuardianScopePolicyNames.RoleUser, SpaceGateRoles.User);
+        AddRolePolicy(options, GuardianScopePolicyNames.RoleSalesforceIntegration, SpaceGateRoles.SalesforceIntegration);
 
         // Client policies match the token's authorized party, taken from "azp" or else
         // "client_id".
-        AddClientPolicy(options, "Guardian.Client.Web", "rp-web");
-        AddClientPolicy(options, "Guardian.Client.Mobile", "rp-mobile");
-        AddClientPolicy(options, "Guardian.Client.AdminPortal", "rp-admin");
+        AddClientPolicy(options, GuardianScopePolicyNames.ClientWeb, SpaceGateApplicationIds.Web);
+        AddClientPolicy(options, GuardianScopePolicyNames.ClientMobile, SpaceGateApplicationIds.Mobile);
+        AddClientPolicy(options, GuardianScopePolicyNames.ClientAdminPortal, SpaceGateApplicationIds.AdminPortal);
 
         // Same check as Guardian.Scope.Api, registered under a separate name.
-        options.AddPolicy("Guardian.Composite.EndUserApi", policy =>
+        options.AddPolicy(GuardianScopePolicyNames.EndUserApi, policy =>
         {
             policy.RequireAuthenticatedUser();
             policy.RequireAssertion(ctx =>
-                ScopeClaimReader.HasScope(ctx.User, "miberex:api"));
+                ScopeClaimReader.HasScope(ctx.User, GuardianScopes.Api));
         });
 
-        options.AddPolicy("Guardian.Composite.AdminPortal", policy =>
+        options.AddPolicy(GuardianScopePolicyNames.AdminPortal, policy =>
         {
             policy.RequireAuthenticatedUser();
             // Stricter than Guardian.Scope.Admin: needs both the admin scope and the admin role.
             policy.RequireAssertion(ctx =>
-                ScopeClaimReader.HasScope(ctx.User, "miberex:admin")
-                && RoleClaimReader.HasRole(ctx.User, "admin"));
+                ScopeClaimReader.HasScope(ctx.User, GuardianScopes.Admin)
+                && RoleClaimReader.HasRole(ctx.User, SpaceGateRoles.Admin));
         });
 
-        options.AddPolicy("Guardian.Composite.SalesforcePackage", policy =>
+        options.AddPolicy(GuardianScopePolicyNames.SalesforcePackage, policy =>
         {
             policy.RequireAuthenticatedUser();
             // Either the Salesforce scope or the general API scope is enough.
             policy.RequireAssertion(ctx =>
-                ScopeClaimReader.HasScope(ctx.User, "miberex:sf")
-                || ScopeClaimReader.HasScope(ctx.User, "miberex:api"));
+                ScopeClaimReader.HasScope(ctx.User, GuardianScopes.Salesforce)
+                || ScopeClaimReader.HasScope(ctx.User, GuardianScopes.Api));
         });
 
-        options.AddPolicy("Guardian.Composite.InternalService", policy =>
+        options.AddPolicy(GuardianScopePolicyNames.InternalService, policy =>
         {
             policy.RequireAuthenticatedUser();
             // Needs both scopes; the internal scope alone does not pass.
             policy.RequireAssertion(ctx =>
-                ScopeClaimReader.HasScope(ctx.User, "miberex:internal")
-                && ScopeClaimReader.HasScope(ctx.User, "miberex:api"));
+                ScopeClaimReader.HasScope(ctx.User, GuardianScopes.Internal)
+                && ScopeClaimReader.HasScope(ctx.User, GuardianScopes.Api));
         });
     }
 
     /// <summary>
     /// Kept separate from AddScopePolicy because it accepts a role as an alternative to the scope.
     /// </summary>
-    private static void AddAdminPolicy(Microsoft.AspNetCore.Authorization.AuthorizationOptions options)
+    private static void AddAdminPolicy(AuthorizationOptions options)
     {
-        options.AddPolicy("Guardian.Scope.Admin", policy =>
+        options.AddPolicy(GuardianScopePolicyNames.Admin, policy =>
         {
             policy.RequireAuthenticatedUser();
             policy.RequireAssertion(context =>
-                ScopeClaimReader.HasScope(context.User, "miberex:admin")
-                || RoleClaimReader.HasRole(context.User, "admin"));
+                ScopeClaimReader.HasScope(context.User, GuardianScopes.Admin)
+                || RoleClaimReader.HasRole(context.User, SpaceGateRoles.Admin));
         });
     }
 
     private static void AddScopePolicy(
-        Microsoft.AspNetCore.Authorization.AuthorizationOptions options,
+        AuthorizationOptions options,
         string policyName,
         string requiredScope)
     {
@@ -109,7 +110,7 @@ public static class GuardianScopeAuthorizationExtensions
     }
 
     private static void AddRolePolicy(
-        Microsoft.AspNetCore.Authorization.AuthorizationOptions options,
+        AuthorizationOptions options,
         string policyName,
         string requiredRole)
     {
@@ -121,7 +122,7 @@ public static class GuardianScopeAuthorizationExtensions
     }
 
     private static void AddClientPolicy(
-        Microsoft.AspNetCore.Authorization.AuthorizationOptions options,
+        AuthorizationOptions options,
         string policyName,
         string expectedClientId)
     {
