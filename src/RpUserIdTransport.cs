@@ -14,7 +14,7 @@ public static class RpUserIdTransport
     {
         ArgumentNullException.ThrowIfNull(request);
 
-        var headerValue = FirstHeaderValue(request.Headers, "X-Login-UserId");
+        var headerValue = FirstHeaderValue(request.Headers, RequestHeaderNames.LoginUserId);
         if (!string.IsNullOrWhiteSpace(headerValue))
         {
             return TransportHeaderNormalizer.Normalize(headerValue);

@@ -106,7 +106,7 @@ public sealed class SpaceGateGrpcServerAuthenticationInterceptor : Interceptor
         httpContext.Request.Headers.Authorization = $"Bearer {bearerToken}";
 
         var authenticateResult = await _authenticationService
-            .AuthenticateAsync(httpContext, "SpaceGate")
+            .AuthenticateAsync(httpContext, SpaceGateAuthenticationExtensions.AuthenticationScheme)
             .ConfigureAwait(false);
 
         // An invalid token gives Unauthenticated. A valid token without the required scopes gives
@@ -166,7 +166,7 @@ public sealed class SpaceGateGrpcServerAuthenticationInterceptor : Interceptor
                 new Claim("client_id", "local-dev"),
                 new Claim("scope", "rocketphone:api rocketphone:internal")
             },
-            "SpaceGate");
+            SpaceGateAuthenticationExtensions.AuthenticationScheme);
 
         httpContext.User = new ClaimsPrincipal(identity);
     }

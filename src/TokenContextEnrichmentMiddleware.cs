@@ -20,7 +20,7 @@ public sealed class TokenContextEnrichmentMiddleware
     public TokenContextEnrichmentMiddleware(RequestDelegate next, ILoggerFactory loggerFactory)
     {
         _next = next;
-        _logger = loggerFactory.CreateLogger("CYVITIX.Apigw.Authentication.Context");
+        _logger = loggerFactory.CreateLogger(AuthLogCategories.Context);
     }
 
     public async Task InvokeAsync(HttpContext context)
@@ -28,7 +28,7 @@ public sealed class TokenContextEnrichmentMiddleware
         // The SpaceGate scheme is authenticated explicitly, whatever the default scheme is. A
         // failed result does not end the request: it still reaches the next middleware, but
         // without a user.
-        var authResult = await context.AuthenticateAsync("SpaceGate").ConfigureAwait(false);
+        var authResult = await context.AuthenticateAsync(SpaceGateAuthenticationExtensions.AuthenticationScheme).ConfigureAwait(false);
 
         if (authResult is { Succeeded: true, Principal: not null })
         {
