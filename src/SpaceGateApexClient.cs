@@ -16,7 +16,7 @@ public static class SpaceGateApexClient
         // The role only counts on an authenticated principal; the client id path does not check
         // authentication when clientId is passed.
         if (principal?.Identity?.IsAuthenticated == true
-            && RoleClaimReader.HasRole(principal, "sf-integration"))
+            && RoleClaimReader.HasRole(principal, SpaceGateRoles.SalesforceIntegration))
         {
             return true;
         }
@@ -79,6 +79,6 @@ public static class SpaceGateApexClient
     public static bool IsLegacyApexClientId(string? clientId)
     {
         return string.Equals(clientId, "viqapex", StringComparison.OrdinalIgnoreCase)
-               || string.Equals(clientId, "rp-apex", StringComparison.OrdinalIgnoreCase);
+               || string.Equals(clientId, SpaceGateApplicationIds.Apex, StringComparison.OrdinalIgnoreCase);
     }
 }

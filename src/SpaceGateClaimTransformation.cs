@@ -180,26 +180,26 @@ public static class SpaceGateClaimTransformation
     {
         var scopes = new List<string>
         {
-            "openid",
-            "miberex:api"
+            GuardianScopes.OpenId,
+            GuardianScopes.Api
         };
 
         // admin gets admin and ai; manager alone gets only ai.
-        if (roles.Any(r => string.Equals(r, "admin", StringComparison.Ordinal)))
+        if (roles.Any(r => string.Equals(r, SpaceGateRoles.Admin, StringComparison.Ordinal)))
         {
-            scopes.Add("miberex:admin");
-            scopes.Add("miberex:ai");
+            scopes.Add(GuardianScopes.Admin);
+            scopes.Add(GuardianScopes.Ai);
         }
-        else if (roles.Any(r => string.Equals(r, "manager", StringComparison.Ordinal)))
+        else if (roles.Any(r => string.Equals(r, SpaceGateRoles.Manager, StringComparison.Ordinal)))
         {
-            scopes.Add("miberex:ai");
+            scopes.Add(GuardianScopes.Ai);
         }
 
-        if (roles.Any(r => string.Equals(r, "sf-integration", StringComparison.Ordinal)))
-            scopes.Add("miberex:sf");
+        if (roles.Any(r => string.Equals(r, SpaceGateRoles.SalesforceIntegration, StringComparison.Ordinal)))
+            scopes.Add(GuardianScopes.Salesforce);
 
-        if (roles.Any(r => string.Equals(r, "api_client", StringComparison.Ordinal)))
-            scopes.Add("miberex:internal");
+        if (roles.Any(r => string.Equals(r, SpaceGateRoles.ApiClient, StringComparison.Ordinal)))
+            scopes.Add(GuardianScopes.Internal);
 
         return scopes.Distinct(StringComparer.Ordinal).ToList();
     }

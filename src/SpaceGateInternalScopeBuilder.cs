@@ -12,7 +12,7 @@ internal static class SpaceGateInternalScopeBuilder
     {
         var scopes = new List<string>
         {
-            "openid",
+            GuardianScopes.OpenId,
             "rocketphone:api",
             "rocketphone:internal",
             "urn:zitadel:iam:org:projects:roles"

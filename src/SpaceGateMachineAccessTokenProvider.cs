@@ -114,8 +114,8 @@ public sealed class SpaceGateMachineAccessTokenProvider : IOutboundGrpcTokenProv
         var tokenScope = ReadScopeClaim(accessToken);
         var principal = CreateScopePrincipal(tokenScope);
 
-        if (ScopeClaimReader.HasScope(principal, "miberex:api")
-            && ScopeClaimReader.HasScope(principal, "miberex:internal"))
+        if (ScopeClaimReader.HasScope(principal, GuardianScopes.Api)
+            && ScopeClaimReader.HasScope(principal, GuardianScopes.Internal))
         {
             return;
         }

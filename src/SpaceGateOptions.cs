@@ -6,7 +6,7 @@ public class SpaceGateOptions
     /// <summary>
     /// Default expected audience when configuration does not set one.
     /// </summary>
-    public string Audience { get; set; } = "rp-api";
+    public string Audience { get; set; } = SpaceGateApplicationIds.Api;
     /// <summary>
     /// Metadata must be fetched over HTTPS unless this is turned off, for example in local setups.
     /// </summary>
@@ -41,10 +41,10 @@ public class SpaceGateOptions
     /// </summary>
     public List<string> DefaultTenantGrantRoles { get; set; } = new()
     {
-        "admin",
-        "manager",
-        "user",
-        "sf-integration"
+        SpaceGateRoles.Admin,
+        SpaceGateRoles.Manager,
+        SpaceGateRoles.User,
+        SpaceGateRoles.SalesforceIntegration
     };
     /// <summary>
     /// The three mapping lists start empty, so an unbound section gives no mappings rather than
