@@ -84,10 +84,10 @@ public static class SpaceGateClaimTransformation
         // from the client id.
         if (string.IsNullOrEmpty(principal.GetTenantCode()))
         {
-            var zitadelClientId = SpaceGateApexClient.TryGetTenantCodeFromClientId(
+            var tenantCodeFromClientId = SpaceGateApexClient.TryGetTenantCodeFromClientId(
                 AuthorizedPartyClaimReader.GetAuthorizedParty(principal));
-            if (!string.IsNullOrEmpty(zitadelClientId))
-                AddOrReplaceClaim(identity, TenantCodeType, zitadelClientId);
+            if (!string.IsNullOrEmpty(tenantCodeFromClientId))
+                AddOrReplaceClaim(identity, TenantCodeType, tenantCodeFromClientId);
         }
 
         // Needs a tenant code, so it must follow both tenant steps above.
@@ -116,9 +116,7 @@ public static class SpaceGateClaimTransformation
         if (string.IsNullOrEmpty(authorizedParty))
             return;
 
-        var legacyClientId = ResolveLegacyClientId(options, authorizedParty);
-
-        var resolvedClientId = legacyClientId ?? authorizedParty;
+        var resolvedClientId = ResolveLegacyClientId(options, authorizedParty) ?? authorizedParty;
 
         // An existing client_id is only replaced when it is itself a mapped Zitadel id, so foreign
         // values survive.
