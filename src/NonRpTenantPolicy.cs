@@ -1,4 +1,5 @@
 using System.Threading;
+using CYVITIX.Service.Datastore.Postgres.DomainModels;
 using CYVITIX.Service.Datastore.Postgres.Repositories;
 using CYVITIX.Service.Datastore.Postgres.Services.Cache;
 
@@ -7,11 +8,11 @@ namespace CYVITIX.Guardian;
 public sealed class NonRpTenantPolicy : INonRpTenantPolicy
 {
     private readonly IClientCacheService _clientCache;
-    private readonly CYVITIX.Service.Datastore.Postgres.Repositories.IEntityRepository<CYVITIX.Service.Datastore.Postgres.DomainModels.Client> _clientRepository;
+    private readonly IEntityRepository<Client> _clientRepository;
 
     public NonRpTenantPolicy(
         IClientCacheService clientCache,
-        CYVITIX.Service.Datastore.Postgres.Repositories.IEntityRepository<CYVITIX.Service.Datastore.Postgres.DomainModels.Client> clientRepository)
+        IEntityRepository<Client> clientRepository)
     {
         _clientCache = clientCache;
         _clientRepository = clientRepository;

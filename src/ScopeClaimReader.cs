@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Security.Claims;
@@ -29,7 +30,7 @@ public static class ScopeClaimReader
         }
 
         // "scp" values are compared whole, so "a b" in an scp claim does not match "a".
-        return user.HasClaim(c => c.Type == ScpType && string.Equals(c.Value, requiredScope, System.StringComparison.Ordinal));
+        return user.HasClaim(c => c.Type == ScpType && string.Equals(c.Value, requiredScope, StringComparison.Ordinal));
     }
 
     /// <summary>
@@ -59,6 +60,6 @@ public static class ScopeClaimReader
     /// Splits on single spaces only; tabs or other whitespace are not separators.
     /// </summary>
     private static bool ScopeListContains(string spaceDelimited, string oneScope)
-        => spaceDelimited.Split(' ', System.StringSplitOptions.RemoveEmptyEntries)
-            .Any(s => string.Equals(s, oneScope, System.StringComparison.Ordinal));
+        => spaceDelimited.Split(' ', StringSplitOptions.RemoveEmptyEntries)
+            .Any(s => string.Equals(s, oneScope, StringComparison.Ordinal));
 }

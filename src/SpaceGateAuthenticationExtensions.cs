@@ -1,4 +1,5 @@
 using System.IdentityModel.Tokens.Jwt;
+using System.Security.Claims;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authentication.JwtBearer;
 using Microsoft.Extensions.DependencyInjection;
@@ -104,7 +105,7 @@ public static class SpaceGateAuthenticationExtensions
         return spaceGateOptions.Authority.TrimEnd('/');
     }
 
-    public static string? GetTenantCode(this System.Security.Claims.ClaimsPrincipal? user)
+    public static string? GetTenantCode(this ClaimsPrincipal? user)
     {
         if (user is null) return null;
         return user.FindFirst(JwtClaims.TenantCode)?.Value;

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Security.Claims;
 using System.Security.Principal;
 using System.Linq;
+using System.Text.Json;
 using CYVITIX.Service.Base.Constants;
 
 namespace CYVITIX.Guardian;
@@ -142,7 +143,7 @@ public static class SpaceGateClaimTransformation
             return;
 
         // Roles are stored as one JSON array string, e.g. ["admin","manager"].
-        AddOrReplaceClaim(identity, RoleType, System.Text.Json.JsonSerializer.Serialize(projectRoles));
+        AddOrReplaceClaim(identity, RoleType, JsonSerializer.Serialize(projectRoles));
     }
 
     private static void NormalizeScopeClaim(ClaimsIdentity identity)

@@ -4,6 +4,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using Microsoft.IdentityModel.Tokens;
+using System.Security.Claims;
 using System.Text;
 using System.Text.Json;
 using CYVITIX.Service.Base.Constants;
@@ -234,7 +235,7 @@ public static class SpaceGateJwtBearerEvents
             context.ErrorDescription);
     }
 
-    private static string FormatAudiences(System.Security.Claims.ClaimsPrincipal? principal)
+    private static string FormatAudiences(ClaimsPrincipal? principal)
     {
         if (principal is null)
         {

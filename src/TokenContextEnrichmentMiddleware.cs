@@ -1,8 +1,10 @@
+using System.Diagnostics;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
+using CYVITIX.Service.Base.Models;
 using CYVITIX.Service.Base.Services.Context;
 using CYVITIX.Service.Base.Services.PlatformUsage;
 
@@ -170,7 +172,7 @@ public sealed class TokenContextEnrichmentMiddleware
         var correlation = FirstHeaderValue(context.Request.Headers, "X-Correlation-Token");
         var userAgent = context.Request.Headers.UserAgent.ToString();
         var clientIp = context.Connection.RemoteIpAddress?.ToString();
-        var stopwatch = System.Diagnostics.Stopwatch.StartNew();
+        var stopwatch = Stopwatch.StartNew();
 
         context.Response.OnCompleted(() =>
         {
@@ -178,7 +180,7 @@ public sealed class TokenContextEnrichmentMiddleware
             // already-sent response.
             try
             {
-                recorder.TryRecord(new CYVITIX.Service.Base.Models.PlatformUsageRecord
+                recorder.TryRecord(new PlatformUsageRecord
                 {
                     ActionKey = "NonRpApiAccess",
                     RouteTemplate = route,
